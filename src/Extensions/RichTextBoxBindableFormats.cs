@@ -186,8 +186,8 @@ namespace QuadaRo.Windows.Extensions
         {
             private readonly UIElement _owner;
             /// <summary>
-            /// The format's enum value is used as the BitVector32 mask, so each format needs its
-            /// own single-bit value. BitVector32 is a struct; the field must stay non-readonly or
+            /// Each format's BitVector32 mask is 1 shifted left by its enum value, so each format
+            /// has a bit of its own. BitVector32 is a struct; the field must stay non-readonly or
             /// indexer writes would change a copy.
             /// </summary>
             private BitVector32 _formats;
@@ -217,7 +217,7 @@ namespace QuadaRo.Windows.Extensions
                 {
                     // The old value no longer counts for this format; once no format remains, the
                     // focus handler is detached.
-                    _formats[(int)format] = false;
+                    _formats[1 << (int)format] = false;
 
                     if (_formats.Data == 0)
                     {
@@ -234,7 +234,7 @@ namespace QuadaRo.Windows.Extensions
                 {
                     _owner.LostKeyboardFocus += LostKeyboardFocus;
                 }
-                _formats[(int) format] = true;
+                _formats[1 << (int)format] = true;
 
                 var rtb = GetRichTextBox();
 
@@ -277,19 +277,19 @@ namespace QuadaRo.Windows.Extensions
 
                     // Only formats that are both in use and writably bound are saved, each from
                     // the same box content.
-                    if (_formats[(int)DataFormats.Rtf] && CanSetFormat(DataFormats.Rtf))
+                    if (_formats[1 << (int)DataFormats.Rtf] && CanSetFormat(DataFormats.Rtf))
                         SetRtf(_owner, RichTextBoxHelper.Save(rtb, DataFormats.Rtf, true));
 
-                    if (_formats[(int)DataFormats.Html] && CanSetFormat(DataFormats.Html))
+                    if (_formats[1 << (int)DataFormats.Html] && CanSetFormat(DataFormats.Html))
                         SetHtml(_owner, RichTextBoxHelper.Save(rtb, DataFormats.Html, true));
 
-                    if (_formats[(int)DataFormats.StringFormat] && CanSetFormat(DataFormats.StringFormat))
+                    if (_formats[1 << (int)DataFormats.StringFormat] && CanSetFormat(DataFormats.StringFormat))
                         SetClrText(_owner, RichTextBoxHelper.Save(rtb, DataFormats.StringFormat, true));
 
-                    if (_formats[(int)DataFormats.OemText] && CanSetFormat(DataFormats.OemText))
+                    if (_formats[1 << (int)DataFormats.OemText] && CanSetFormat(DataFormats.OemText))
                         SetOemText(_owner, RichTextBoxHelper.Save(rtb, DataFormats.OemText, true));
 
-                    if (_formats[(int)DataFormats.Text] && CanSetFormat(DataFormats.Text))
+                    if (_formats[1 << (int)DataFormats.Text] && CanSetFormat(DataFormats.Text))
                         SetAnsiText(_owner, RichTextBoxHelper.Save(rtb, DataFormats.Text, true));
                 }
                 finally
