@@ -22,6 +22,8 @@ namespace QuadaRo.Windows.Controls
             if (image == null) return;
             if (!isEnabled)
             {
+                // With no Source there is nothing to grey.
+                if (image.Source == null) return;
                 // Reloads from the text of Source as a URI, so Source must be URI-based.
                 // Gray32Float has no alpha channel, so the original bitmap becomes the opacity
                 // mask to keep transparent areas.
@@ -32,9 +34,10 @@ namespace QuadaRo.Windows.Controls
             }
             else
             {
-                // Expects Source to still be the converted bitmap set when disabled; its Source is
-                // the reloaded original.
-                image.Source = ((FormatConvertedBitmap)image.Source).Source;
+                // Restores the reloaded original only while Source is still the converted bitmap
+                // set when disabled; a Source set meanwhile is kept.
+                if (image.Source is FormatConvertedBitmap converted)
+                    image.Source = converted.Source;
                 image.OpacityMask = null;
             }
         }

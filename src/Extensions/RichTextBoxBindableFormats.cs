@@ -3,6 +3,7 @@ using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Windows.Data;
 using QuadaRo.Windows.Controls.RichTextEditorControl;
 using QuadaRo.Windows.Internals;
@@ -60,10 +61,10 @@ namespace QuadaRo.Windows.Extensions
 
         /// <summary>
         /// One watcher per element. An entry lives only while at least one format property on that
-        /// element holds a non-null value.
+        /// element holds a non-null value, and no longer than the element itself.
         /// </summary>
-        private static readonly Dictionary<object, RichTextBoxFormatWatcher> Watchers =
-            new Dictionary<object, RichTextBoxFormatWatcher>();
+        private static readonly ConditionalWeakTable<object, RichTextBoxFormatWatcher> Watchers =
+            new ConditionalWeakTable<object, RichTextBoxFormatWatcher>();
 
         #region Properties
 
@@ -228,10 +229,11 @@ namespace QuadaRo.Windows.Extensions
                 if (e.NewValue == null)
                     return;
 
-                // The handler is attached once, when the first format is set, and only if that
-                // format's binding can write back.
-                if (_formats.Data==0 && CanSetFormat(format))
+                // The handler is attached once, when the first format whose binding can write
+                // back is set; removing it first keeps it from being attached twice.
+                if (CanSetFormat(format))
                 {
+                    _owner.LostKeyboardFocus -= LostKeyboardFocus;
                     _owner.LostKeyboardFocus += LostKeyboardFocus;
                 }
                 _formats[1 << (int)format] = true;

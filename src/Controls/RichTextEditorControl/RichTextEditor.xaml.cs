@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -107,7 +108,12 @@ namespace QuadaRo.Windows.Controls.RichTextEditorControl
 
 				// Partial input such as "1" or "" fails to parse or applies as typed; each
 				// keystroke applies immediately because the binding updates on PropertyChanged.
-				if (double.TryParse(value, out var selectedSize))
+				// A size picked from the list carries the current culture's separator; a typed
+				// period, the only one the key filter lets through, parses invariantly. A size the
+				// text cannot take, such as 0, is not applied.
+				if ((double.TryParse(value, NumberStyles.Float, CultureInfo.CurrentCulture, out var selectedSize)
+					|| double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out selectedSize))
+					&& TextElement.FontSizeProperty.IsValidValue(selectedSize))
 					ApplyPropertyValueToSelectedText(TextElement.FontSizeProperty, selectedSize);
 
 				OnPropertyChanged(nameof(SelectedFontSize));
@@ -436,10 +442,11 @@ namespace QuadaRo.Windows.Controls.RichTextEditorControl
 		private void UpdateSelectedFontSize()
 		{
 			var value = _richTextBox.Selection.GetPropertyValue(TextElement.FontSizeProperty);
-			// A mixed-size selection returns UnsetValue, shown as an empty box; an empty string
-			// does not parse, so nothing is applied back.
+			// A mixed-size selection returns UnsetValue, shown as an empty box. The field is set
+			// directly, so showing the caret's size never applies it back to the text.
 			var size = value == DependencyProperty.UnsetValue ? "" : ((double)value).ToString();
-			SelectedFontSize = size;
+			_selectedFontSize = size;
+			OnPropertyChanged(nameof(SelectedFontSize));
 		}
 
 		private void UpdateToggleButtonState()
@@ -452,7 +459,10 @@ namespace QuadaRo.Windows.Controls.RichTextEditorControl
 		{
 			IsBold = IsPropertySet(TextElement.FontWeightProperty, FontWeights.Bold);
 			IsItalic = IsPropertySet(TextElement.FontStyleProperty, FontStyles.Italic);
-			IsUnderline = IsPropertySet(Inline.TextDecorationsProperty, TextDecorations.Underline);
+			// Decoration collections compare by reference, so a loaded underline is found by its
+			// location instead.
+			IsUnderline = _richTextBox.Selection.GetPropertyValue(Inline.TextDecorationsProperty) is TextDecorationCollection decorations
+				&& decorations.Any(d => d.Location == TextDecorationLocation.Underline);
 		}
 
 		private void UpdateAlignmentButtonState()
