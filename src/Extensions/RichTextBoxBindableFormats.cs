@@ -33,31 +33,31 @@ namespace QuadaRo.Windows.Extensions
             DependencyProperty.RegisterAttached("Rtf", typeof (string), ThisType,
                 new FrameworkPropertyMetadata(DefaultString,
                     FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
-                    OnRtfChanged, CoerceText, false, System.Windows.Data.UpdateSourceTrigger.LostFocus));
+                    OnRtfChanged, CoerceText, false, UpdateSourceTrigger.LostFocus));
 
         public static readonly DependencyProperty HtmlProperty =
             DependencyProperty.RegisterAttached("Html", typeof (string), ThisType,
                 new FrameworkPropertyMetadata(DefaultString,
                     FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
-                    OnHtmlChanged, CoerceText, false, System.Windows.Data.UpdateSourceTrigger.LostFocus));
+                    OnHtmlChanged, CoerceText, false, UpdateSourceTrigger.LostFocus));
 
         public static readonly DependencyProperty ClrTextProperty =
             DependencyProperty.RegisterAttached("ClrText", typeof (string), ThisType,
                 new FrameworkPropertyMetadata(DefaultString,
                     FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
-                    OnClrTextChanged, CoerceText, false, System.Windows.Data.UpdateSourceTrigger.LostFocus));
+                    OnClrTextChanged, CoerceText, false, UpdateSourceTrigger.LostFocus));
 
         public static readonly DependencyProperty OemTextProperty =
             DependencyProperty.RegisterAttached("OemText", typeof (string), ThisType,
                 new FrameworkPropertyMetadata(DefaultString,
                     FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
-                    OnOemTextChanged, CoerceText, false, System.Windows.Data.UpdateSourceTrigger.LostFocus));
+                    OnOemTextChanged, CoerceText, false, UpdateSourceTrigger.LostFocus));
 
         public static readonly DependencyProperty AnsiTextProperty =
             DependencyProperty.RegisterAttached("AnsiText", typeof (string), ThisType,
                 new FrameworkPropertyMetadata(DefaultString,
                     FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
-                    OnAnsiTextChanged, CoerceText, false, System.Windows.Data.UpdateSourceTrigger.LostFocus));
+                    OnAnsiTextChanged, CoerceText, false, UpdateSourceTrigger.LostFocus));
 
         /// <summary>
         /// One watcher per element. An entry lives only while at least one format property on that
@@ -152,23 +152,23 @@ namespace QuadaRo.Windows.Extensions
         /// </summary>
         private static void OnChange(DependencyObject sender, DependencyPropertyChangedEventArgs e, DataFormats format)
         {
-            RichTextBoxFormatWatcher r;
-            if(!Watchers.TryGetValue(sender, out r))
+            RichTextBoxFormatWatcher watcher;
+            if(!Watchers.TryGetValue(sender, out watcher))
             {
-                r = new RichTextBoxFormatWatcher(sender as UIElement);
-                Watchers.Add(sender, r);
+                watcher = new RichTextBoxFormatWatcher(sender as UIElement);
+                Watchers.Add(sender, watcher);
             }
 
             // While a watcher writes its own text back on lost focus, the property changes this
             // causes must not reload the box from that text.
-            if (r.IsUpdating)
+            if (watcher.IsUpdating)
                 return;
 
-            r.OnChange(e, format);
+            watcher.OnChange(e, format);
 
             // Once every format is null the entry is dropped; a later assignment creates a fresh
             // watcher.
-            if (!r.IsWatchingFormats)
+            if (!watcher.IsWatchingFormats)
                 Watchers.Remove(sender);
         }
 
@@ -240,10 +240,10 @@ namespace QuadaRo.Windows.Extensions
 
                 var rtb = GetRichTextBox();
 
-                string s = (e.NewValue) as string;
+                string text = e.NewValue as string;
                 // Null has already returned above. Empty or whitespace text clears the box rather
                 // than being parsed; the format bit and handler stay in place.
-                if (String.IsNullOrWhiteSpace(s))
+                if (String.IsNullOrWhiteSpace(text))
                 {
                     // If the string is empty then simply clear the RichTextbox
                     rtb.SelectAll();
@@ -254,7 +254,7 @@ namespace QuadaRo.Windows.Extensions
 
                 try
                 {
-                    RichTextBoxHelper.Load(rtb, s, format, true);
+                    RichTextBoxHelper.Load(rtb, text, format, true);
                     // Collapses the selection to its start after loading.
                     rtb.Selection.Select(rtb.Selection.Start, rtb.Selection.Start);
                 }
@@ -320,17 +320,17 @@ namespace QuadaRo.Windows.Extensions
             /// </summary>
             private bool CanSetFormat(DataFormats format)
             {
-                var b = BindingOperations.GetBinding(_owner, FormatProperty(format));
+                var binding = BindingOperations.GetBinding(_owner, FormatProperty(format));
                 // Default counts as writable because every format property registers
                 // BindsTwoWayByDefault. With no binding the result is false, so a value set
                 // directly is never written back.
-                return b != null && (b.Mode == BindingMode.Default
-                    || b.Mode == BindingMode.OneWayToSource
-                    || b.Mode == BindingMode.TwoWay);
+                return binding != null && (binding.Mode == BindingMode.Default
+                    || binding.Mode == BindingMode.OneWayToSource
+                    || binding.Mode == BindingMode.TwoWay);
             }
 
             /// <summary>
-            /// The DependencyProperty corresponding to a DataForamt.
+            /// The DependencyProperty corresponding to a DataFormat.
             /// </summary>
             private static DependencyProperty FormatProperty(DataFormats format)
             {
