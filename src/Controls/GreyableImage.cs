@@ -12,10 +12,10 @@ namespace QuadaRo.Windows.Controls
         {
             // Only this type gets the change callback; the default stays true.
             IsEnabledProperty.OverrideMetadata(typeof (GreyableImage),
-                new FrameworkPropertyMetadata(true, OnAutoGreyScaleImageIsEnabledPropertyChanged));
+                new FrameworkPropertyMetadata(true, OnGreyableImageIsEnabledPropertyChanged));
         }
 
-        private static void OnAutoGreyScaleImageIsEnabledPropertyChanged(DependencyObject source, DependencyPropertyChangedEventArgs args)
+        private static void OnGreyableImageIsEnabledPropertyChanged(DependencyObject source, DependencyPropertyChangedEventArgs args)
         {
             var image = source as GreyableImage;
             var isEnabled = Convert.ToBoolean(args.NewValue);
