@@ -444,8 +444,7 @@ namespace QuadaRo.Windows.Controls.RichTextEditorControl
 			var value = _richTextBox.Selection.GetPropertyValue(TextElement.FontSizeProperty);
 			// A mixed-size selection returns UnsetValue, shown as an empty box. The field is set
 			// directly, so showing the caret's size never applies it back to the text.
-			var size = value == DependencyProperty.UnsetValue ? "" : ((double)value).ToString();
-			_selectedFontSize = size;
+			_selectedFontSize = value == DependencyProperty.UnsetValue ? "" : ((double)value).ToString();
 			OnPropertyChanged(nameof(SelectedFontSize));
 		}
 
